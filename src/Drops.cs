@@ -468,7 +468,7 @@ static class Drops
     {
         var candidates = new List<Uri>();
 
-        foreach (var link in Regex.Matches(html, @"<link\b[^>]*>", RegexOptions.IgnoreCase).Select(m => m.Value)
+        foreach (var link in Regex.Matches(html, @"<link\b[^>]*>", RegexOptions.IgnoreCase).Cast<Match>().Select(m => m.Value)
             .Where(t => Regex.IsMatch(t, @"rel\s*=\s*[""'][^""']*icon[^""']*[""']", RegexOptions.IgnoreCase))
             // Apple's touch icon is always a PNG and always the site's own
             // square logo, where .ico is often a 16px afterthought.

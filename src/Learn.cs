@@ -44,7 +44,7 @@ static class Learn
     [DllImport("user32.dll")] public static extern IntPtr GetForegroundWindow();
 
     /// <summary>Settings read fresh from a loaded Ini each call (never cached).</summary>
-    public static bool On(string ini) => Ini.Load(ini).GetBool("Learn", "On");
+    public static bool On(string ini) => Ini.Load(ini).GetBool("Learn", "On", false);
     public static int Line(string ini) => Num(ini, "Line", 1, 1, 9);
     /// <summary>How many slots the display fills.</summary>
     public static int Top(string ini) => Num(ini, "Top", 10, 1, 12);

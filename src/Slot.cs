@@ -17,11 +17,11 @@ internal sealed class Slot {
             Key = key, Label = p[0].Trim(),
             Target = p.Length > 1 ? Environment.ExpandEnvironmentVariables(p[1].Trim()) : "",
             Args = p.Length > 2 ? p[2].Trim() : "",
-            Tooltip = p.Length > 4 ? string.Join("|", p[4..]).Trim().Replace("\\n", "\n") : "",
+            Tooltip = p.Length > 4 ? string.Join("|", p.Skip(4)).Trim().Replace("\\n", "\n") : "",
         };
         if (p.Length > 3) {
             // Flags are comma-separated and case-insensitive. Unknown words are skipped.
-            foreach (var f in p[3].Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)) {
+            foreach (var f in p[3].Split(',').Select(x => x.Trim()).Where(x => x.Length > 0)) {
                 switch (f.ToLowerInvariant()) {
                     case "jump": s.Jump = true; break;
                     case "admin": s.Admin = true; break;
@@ -109,7 +109,7 @@ internal sealed class BarConfig {
             MonitorId = ini.Get("Bar", "Monitor", ""),
             Edge = Enum.TryParse<Edge>(ini.Get("Bar", "Edge", "top"), true, out var e) ? e : Edge.Top,
             Mode = Enum.TryParse<BarMode>(ini.Get("Bar", "Mode", ""), true, out var m) ? m
-                : ini.GetBool("Bar", "AutoHide", false) ? BarMode.AutoHide : BarMode.AlwaysOnTop,
+                : ini.GetBool("Bar", "AutoHide", false) ? BarMode.AutoHide : BarMode.Overlay,
             IconLines = Math.Clamp(ini.GetInt("Bar", "IconLines", 6), 0, 9),
             IconSize = Math.Clamp(ini.GetInt("Bar", "IconSize", 32), 16, 96),
             Labels = ini.GetBool("Bar", "Labels", true),
@@ -181,7 +181,7 @@ internal sealed class BarConfig {
         foreach (var (k, v) in ini.Section("Ignore")) {
             // Values are lowercased and compared as written. Keys compare case-insensitively.
             c.Ignore[k] = new HashSet<string>(
-                v.Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)
+                v.Split(',').Select(x => x.Trim()).Where(x => x.Length > 0)
                  .Select(x => x.ToLowerInvariant()));
         }
         // icon slots take the hot key of a key slot with the same target

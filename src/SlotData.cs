@@ -21,10 +21,10 @@ internal sealed class SlotData {
             Label = p[0].Trim(),
             Target = p.Length > 1 ? p[1].Trim() : "",
             Args = p.Length > 2 ? p[2].Trim() : "",
-            Tooltip = p.Length > 4 ? string.Join("|", p[4..]).Trim().Replace("\\n", "\n") : "",
+            Tooltip = p.Length > 4 ? string.Join("|", p.Skip(4)).Trim().Replace("\\n", "\n") : "",
         };
         if (p.Length > 3) {
-            foreach (var f in p[3].Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)) {
+            foreach (var f in p[3].Split(',').Select(x => x.Trim()).Where(x => x.Length > 0)) {
                 switch (f.ToLowerInvariant()) {
                     case "jump": d.Jump = true; break;
                     case "admin": d.Admin = true; break;

@@ -54,8 +54,7 @@ internal static class Updater
     {
         try
         {
-            using ECDsa ec = ECDsa.Create();
-            ec.ImportFromPem((publicKeyPem ?? PublicKey).AsSpan());
+            var key = (Org.BouncyCastle.Crypto.AsymmetricKeyParameter)new Org.BouncyCastle.OpenSsl.PemReader(new StringReader(publicKeyPem ?? PublicKey)).ReadObject();
             string text = Encoding.ASCII.GetString(sig).Trim();
             // Base64 is only tried when every character is in the base64 alphabet. If decoding
             // fails, the original bytes are kept.
@@ -65,8 +64,10 @@ internal static class Updater
             }
             // Exactly 64 bytes is read as r and s side by side, 32 bytes each for P-256. Any other
             // length is read as DER.
-            DSASignatureFormat format = sig.Length == 64 ? DSASignatureFormat.IeeeP1363FixedFieldConcatenation : DSASignatureFormat.Rfc3279DerSequence;
-            return ec.VerifyData(json, sig, HashAlgorithmName.SHA256, format);
+            var verifier = Org.BouncyCastle.Security.SignerUtilities.GetSigner(sig.Length == 64 ? "SHA-256withPLAIN-ECDSA" : "SHA-256withECDSA");
+            verifier.Init(false, key);
+            verifier.BlockUpdate(json, 0, json.Length);
+            return verifier.VerifySignature(sig);
         }
         catch { return false; }
     }
@@ -173,8 +174,8 @@ internal static class Updater
                 // A missing Content-Length skips this check. The running total below still caps
                 // the download at the declared size.
                 if (resp.Content.Headers.ContentLength is { } cl && cl != u.Size) throw new Exception("the download has the wrong size");
-                await using FileStream to = File.Create(part);
-                await using Stream from = await resp.Content.ReadAsStreamAsync();
+                using FileStream to = File.Create(part);
+                using Stream from = await resp.Content.ReadAsStreamAsync();
                 byte[] buf = new byte[81920];
                 long total = 0;
                 for (int n; (n = await from.ReadAsync(buf)) > 0;)

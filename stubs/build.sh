@@ -1,0 +1,7 @@
+#!/bin/sh
+# Builds the Windows stand-in into stubs/lib: libuser32.so and its other DLL names as links.
+set -e
+cd "$(dirname "$0")"
+mkdir -p lib
+gcc -shared -fPIC -O2 -Wall -o lib/libuser32.so win32.c -lpthread
+for n in kernel32 shell32 gdi32 dwmapi shlwapi; do ln -sf libuser32.so "lib/lib$n.so"; done
