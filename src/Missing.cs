@@ -123,7 +123,7 @@ static class Missing
     static Dictionary<string, string> IndexShortcuts()
     {
         var map = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
-        var shellType = Type.GetTypeFromProgID("WScript.Shell");
+        var shellType = Native.ProgIdType("WScript.Shell");
         if (shellType is null)
             return map;
         dynamic shell = Activator.CreateInstance(shellType)!;

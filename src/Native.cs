@@ -81,6 +81,13 @@ static class Native
     [DllImport("shlwapi.dll", CharSet = CharSet.Unicode)]
     public static extern int AssocQueryString(ASSOCF flags, ASSOCSTR str, string assoc, string? extra, StringBuilder? result, ref uint length);
 
+    /// <summary>The COM class registered under a ProgID; null where there is none, or no COM at all (Mono says NotImplementedException).</summary>
+    public static Type? ProgIdType(string progId)
+    {
+        try { return Type.GetTypeFromProgID(progId); }
+        catch (NotImplementedException) { return null; }
+    }
+
     // App bar: reserves a screen edge so other windows keep out of it.
     public const uint ABM_NEW = 0, ABM_REMOVE = 1, ABM_QUERYPOS = 2, ABM_SETPOS = 3;
 

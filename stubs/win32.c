@@ -42,10 +42,11 @@ static intptr_t window_of(int i) { return 0x10000 + 16 * i; }
 static uint32_t pid_of(int i) { return 4000 + 4 * i; }
 static intptr_t handle_of(int i) { return 0x30000 + i; }
 
+/* Milliseconds on the clock Mono's Environment.TickCount reads, so idle times subtract cleanly. */
 static uint32_t tick_ms(void)
 {
     struct timespec t;
-    clock_gettime(CLOCK_MONOTONIC, &t);
+    clock_gettime(CLOCK_MONOTONIC_COARSE, &t);
     return (uint32_t)((uint64_t)t.tv_sec * 1000 + t.tv_nsec / 1000000);
 }
 

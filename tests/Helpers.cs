@@ -24,11 +24,11 @@ static class Feed
     public static void Say(string line) =>
         File.AppendAllText(Environment.GetEnvironmentVariable("WIN32_STANDIN_FEED") ?? throw new InvalidOperationException("WIN32_STANDIN_FEED is not set"), line + "\n");
 
-    /// <summary>Pumps the UI thread's messages until the condition holds or five seconds pass.</summary>
-    public static bool Until(Func<bool> done)
+    /// <summary>Pumps the UI thread's messages until the condition holds or the time (five seconds) passes.</summary>
+    public static bool Until(Func<bool> done, int milliseconds = 5000)
     {
         var clock = Stopwatch.StartNew();
-        while (!done() && clock.ElapsedMilliseconds < 5000) { Application.DoEvents(); Thread.Sleep(20); }
+        while (!done() && clock.ElapsedMilliseconds < milliseconds) { Application.DoEvents(); Thread.Sleep(20); }
         return done();
     }
 }
