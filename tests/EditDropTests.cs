@@ -1,5 +1,3 @@
-using System.Net;
-using System.Net.Sockets;
 using System.Text;
 
 namespace JumpKeys.Tests;
@@ -100,10 +98,6 @@ public class EditDropTests
     [Fact]
     public async Task FillFromWebReadsTitleDescriptionAndFavicon()
     {
-        var free = new TcpListener(IPAddress.Loopback, 0);
-        free.Start();
-        int port = ((IPEndPoint)free.LocalEndpoint).Port;
-        free.Stop();
         byte[] png = [0x89, (byte)'P', (byte)'N', (byte)'G', 13, 10, 26, 10, 0, 0, 0, 13, 1, 2, 3, 4, 5];
         var pages = new Dictionary<string, byte[]>
         {
@@ -111,25 +105,12 @@ public class EditDropTests
             ["/i.png"] = png,
             ["/signin"] = Encoding.UTF8.GetBytes("<title>Sign in to continue</title><meta name=description content=\"Use your account\">"),
         };
-        using var http = new HttpListener();
-        http.Prefixes.Add($"http://127.0.0.1:{port}/");
-        http.Start();
-        _ = Task.Run(async () =>
-        {
-            while (http.IsListening)
-            {
-                var ctx = await http.GetContextAsync();
-                bool found = pages.TryGetValue(ctx.Request.Url!.AbsolutePath, out var body);
-                ctx.Response.StatusCode = found ? 200 : 404;
-                if (found) ctx.Response.OutputStream.Write(body!, 0, body!.Length);
-                ctx.Response.Close();
-            }
-        });
-        var board = new SlotData { Label = "127", Target = $"http://127.0.0.1:{port}/" };
+        var (http, root) = Web.Serve(pages);
+        var board = new SlotData { Label = "127", Target = root };
         await Drops.FillFromWeb(board, true);
         Assert.Equal(("Team board", "Plans & tasks", @"%APPDATA%\JumpKeys\icons\127.0.0.1.png"), (board.Label, board.Tooltip, board.Icon));
         Assert.Equal(png, File.ReadAllBytes(Path.Combine(BarConfig.Folder, "icons", "127.0.0.1.png")));
-        var signin = new SlotData { Label = "Mine", Target = $"http://127.0.0.1:{port}/signin" };
+        var signin = new SlotData { Label = "Mine", Target = root + "signin" };
         await Drops.FillFromWeb(signin, true);
         // A sign-in page says nothing about the site: the label stays, and with no icon served it gets letters.
         Assert.Equal(("Mine", "", Drops.LetterIcon(new Uri(signin.Target))), (signin.Label, signin.Tooltip, signin.Icon));

@@ -1,6 +1,3 @@
-using System.Net;
-using System.Net.Sockets;
-using System.Security.Cryptography;
 using System.Text;
 using Org.BouncyCastle.Crypto;
 using Org.BouncyCastle.Crypto.Generators;
@@ -97,36 +94,15 @@ public class UpdaterTests
     [Fact]
     public async Task CheckRefusesAnUpdateSignedByAnotherKey()
     {
-        var free = new TcpListener(IPAddress.Loopback, 0);
-        free.Start();
-        int port = ((IPEndPoint)free.LocalEndpoint).Port;
-        free.Stop();
-        byte[] setup = Encoding.ASCII.GetBytes("installer!");
-        string sha = BitConverter.ToString(SHA256.Create().ComputeHash(setup)).Replace("-", "").ToLowerInvariant();
-        byte[] json = Json(url: $"https://127.0.0.1:{port}/setup.exe", size: setup.Length, sha: sha);
-        var files = new Dictionary<string, byte[]> { ["/update.json"] = json, ["/update.sig"] = Sign(json, "SHA-256withPLAIN-ECDSA") };
-        using var http = new HttpListener();
-        http.Prefixes.Add($"http://127.0.0.1:{port}/");
-        http.Start();
-        var serve = Task.Run(async () =>
-        {
-            for (int i = 0; i < 2; i++)
-            {
-                var ctx = await http.GetContextAsync();
-                byte[] body = files.TryGetValue(ctx.Request.Url!.AbsolutePath, out var b) ? b : [];
-                ctx.Response.StatusCode = body.Length > 0 ? 200 : 404;
-                ctx.Response.OutputStream.Write(body, 0, body.Length);
-                ctx.Response.Close();
-            }
-        });
-        string ini = Temp.Ini("[Update]", $"Url=http://127.0.0.1:{port}/update.json");
+        byte[] json = Json();
+        var (http, root) = Web.Serve(new() { ["/update.json"] = json, ["/update.sig"] = Sign(json, "SHA-256withPLAIN-ECDSA") });
+        string ini = Temp.Ini("[Update]", $"Url={root}update.json");
         var (result, info, error) = await Updater.Check(ini, manual: true);
         Assert.Equal(Updater.Result.Failed, result);
         Assert.Null(info);
         Assert.Equal("the update file's signature is wrong", error);
         Assert.Null(Updater.Pending());
         Assert.False(File.Exists(Path.Combine(Updater.Folder, "update.json")));
-        await serve;
         http.Stop();
         Assert.Equal("could not reach the update server", (await Updater.Check(ini, manual: true)).Error);
     }
