@@ -33,6 +33,8 @@ sealed class MainForm : Form
     readonly ContextMenuStrip _appMenu = new();
     readonly ToolTip _tip = new();
     readonly Font _font = new("Segoe UI", 8f), _small = new("Segoe UI", 6.5f);
+    readonly SolidBrush _faint = new(Color.FromArgb(60, 60, 66));
+    readonly StringFormat _centred = new() { Alignment = StringAlignment.Center, LineAlignment = StringAlignment.Center, Trimming = StringTrimming.EllipsisCharacter, FormatFlags = StringFormatFlags.NoWrap };
     readonly System.Windows.Forms.Timer _hideTimer = new() { Interval = 100 },
                                        _learnTimer = new() { Interval = 1000 },
                                        _dailyTimer = new() { Interval = 60_000 };
@@ -103,7 +105,7 @@ sealed class MainForm : Form
         Invalidate();
     }
 
-    void ScreenChanged(object? sender, EventArgs e) => BeginInvoke(new Action(() => { Place(); Cells = BuildCells(); Invalidate(); }));
+    void ScreenChanged(object? sender, EventArgs e) => BeginInvoke(new Action(Apply));
 
     internal FitInfo Measure()
     {
@@ -178,7 +180,7 @@ sealed class MainForm : Form
     {
         var cells = new List<Cell>();
         if (Fit is not { } fit) return cells;
-        var ini = Ini.Load(_ini);
+        var ini = new Lazy<Ini>(() => Ini.Load(_ini));
         int n = fit.Length, first = Math.Min(BarConfig.MaxSlots, n);
         for (int j = 0; j < Config.Lines.Count; j++)
         {
@@ -193,7 +195,7 @@ sealed class MainForm : Form
             string sec = $"Icons.{line.Number}";
             // Ready-made lines hold only their slots, so their empty cells take the keys still unused.
             bool compact = line.Number >= 7;
-            Queue<string> free(string side) => new(compact ? Enumerable.Range(1, BarConfig.MaxSlots).Select(k => side + k).Where(k => !ini.Has(sec, k)) : []);
+            Queue<string> free(string side) => new(compact ? Enumerable.Range(1, BarConfig.MaxSlots).Select(k => side + k).Where(k => !ini.Value.Has(sec, k)) : []);
             var row = new Cell?[n];
             var freeL = free("L");
             for (int i = 0; i < first; i++)
@@ -231,8 +233,6 @@ sealed class MainForm : Form
         bool side = Config.Labels && Config.LabelsVertical;
         bool icon = !(c.Line.IsKeys && Config.FKeyNoIcons);
         var iconAt = side ? new Rectangle(r.Left + 4, r.Top + (r.Height - px) / 2, px, px) : new Rectangle(r.Left + (r.Width - px) / 2, r.Top + 4, px, px);
-        using var faint = new SolidBrush(Color.FromArgb(60, 60, 66));
-        using var sf = new StringFormat { Alignment = StringAlignment.Center, LineAlignment = StringAlignment.Center, Trimming = StringTrimming.EllipsisCharacter, FormatFlags = StringFormatFlags.NoWrap };
         if (c.Slot is { } s)
         {
             if (icon)
@@ -241,18 +241,18 @@ sealed class MainForm : Form
                 if (Targets.Icon(s, px) is { } bmp) g.DrawImage(bmp, iconAt);
                 else g.FillRectangle(Brushes.Gainsboro, iconAt);
             }
-            if (!icon) g.DrawString(s.Label, _font, Brushes.White, r, sf);
+            if (!icon) g.DrawString(s.Label, _font, Brushes.White, r, _centred);
             else if (side)
             {
                 var state = g.Save();
                 g.TranslateTransform(r.Right - 2, r.Top + 2);
                 g.RotateTransform(90);
-                g.DrawString(s.Label, _font, Brushes.White, new RectangleF(0, 0, r.Height - 4, 16), sf);
+                g.DrawString(s.Label, _font, Brushes.White, new RectangleF(0, 0, r.Height - 4, 16), _centred);
                 g.Restore(state);
             }
-            else if (Config.Labels) g.DrawString(s.Label, _font, Brushes.White, new RectangleF(r.Left + 1, iconAt.Bottom + 1, r.Width - 2, 15), sf);
+            else if (Config.Labels) g.DrawString(s.Label, _font, Brushes.White, new RectangleF(r.Left + 1, iconAt.Bottom + 1, r.Width - 2, 15), _centred);
         }
-        else if (icon) g.FillRectangle(faint, iconAt);
+        else if (icon) g.FillRectangle(_faint, iconAt);
         var (prefix, number) = DropChoice.Split(c.Key);
         if (c.Line.IsKeys)
             g.DrawString($"{KeyLines.Short[Array.IndexOf(KeyLines.Prefix, prefix)]}F{number}", _small, Brushes.Gold, r.Left + 1, r.Top);
