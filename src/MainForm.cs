@@ -31,7 +31,7 @@ sealed class MainForm : Form
     internal readonly List<Slot> Recent = [];
     readonly NotifyIcon _tray;
     readonly ContextMenuStrip _appMenu = new();
-    readonly ToolTip _tip = new();
+    readonly ToolTip _tip = new() { ShowAlways = true };
     readonly Font _font = new("Segoe UI", 8f), _small = new("Segoe UI", 6.5f);
     readonly SolidBrush _faint = new(Color.FromArgb(60, 60, 66));
     readonly StringFormat _centred = new() { Alignment = StringAlignment.Center, LineAlignment = StringAlignment.Center, Trimming = StringTrimming.EllipsisCharacter, FormatFlags = StringFormatFlags.NoWrap };
@@ -139,7 +139,12 @@ sealed class MainForm : Form
         else if (_appBar) RemoveAppBar();
         Bounds = r;
         if (Config.Mode == BarMode.AutoHide) _hideTimer.Start();
-        else _hideTimer.Stop();
+        else if (_hideTimer.Enabled)
+        {
+            // Out of AutoHide, a bar that is not switched off shows again.
+            _hideTimer.Stop();
+            if (!Hot.Disabled) Show();
+        }
     }
 
     /// <summary>Reserves the bar's strip of its edge; returns the place Windows gives it.</summary>
@@ -421,7 +426,8 @@ sealed class MainForm : Form
                 case "alt": mods |= Native.MOD_ALT; break;
                 case "shift": mods |= Native.MOD_SHIFT; break;
                 case "win": mods |= Native.MOD_WIN; break;
-                default: if (!Enum.TryParse(part, true, out key)) return null; break;
+                // A single digit names the digit key, not the key with that value.
+                default: if (!Enum.TryParse(part.Length == 1 && char.IsDigit(part[0]) ? "D" + part : part, true, out key)) return null; break;
             }
         }
         return key == Keys.None ? null : (mods, (uint)key);
@@ -435,7 +441,7 @@ sealed class MainForm : Form
 
     protected override void WndProc(ref Message m)
     {
-        if (m.Msg == Native.WM_HOTKEY && (int)m.WParam == ShowHideId && !Hot.Disabled) Visible = !Visible;
+        if (m.Msg == Native.WM_HOTKEY && (int)m.WParam == ShowHideId && !Hot.Disabled) { Visible = !Visible; _leftAt = DateTime.Now; }
         base.WndProc(ref m);
     }
 
@@ -497,7 +503,9 @@ sealed class MainForm : Form
         var doc = IniDoc.Load(_ini);
         var (prefix, first) = DropChoice.Split(cell.Key);
         var placed = new List<(string Key, SlotData Data)>();
-        for (int i = 0; i < items.Count && first + i <= BarConfig.MaxSlots; i++)
+        // Slots go only onto keys that have a cell on the bar; the rest are not placed.
+        bool onBar(int n) => Cells.Any(c => c.Section == cell.Section && c.Key == prefix + n);
+        for (int i = 0; i < items.Count && onBar(first + i); i++)
         {
             var d = items[i];
             string key = prefix + (first + i);
@@ -508,7 +516,9 @@ sealed class MainForm : Form
             if (kind == DropKind.Insert)
             {
                 bool sameRow = from != null && from.Section == cell.Section && DropChoice.Split(from.Key).Prefix == prefix;
-                var row = Enumerable.Range(1, BarConfig.MaxSlots).Select(n => SlotData.Parse(ini.Get(cell.Section, prefix + n))).ToList();
+                int end = first + i;
+                while (onBar(end + 1)) end++;
+                var row = Enumerable.Range(1, end).Select(n => SlotData.Parse(ini.Get(cell.Section, prefix + n))).ToList();
                 var moved = DropChoice.Insert(row, sameRow ? DropChoice.Split(from!.Key).Number - 1 : -1, first + i - 1, d);
                 if (moved == null) return $"There is no room on this line to insert \"{d.Label}\".";
                 for (int n = 0; n < moved.Count; n++)
@@ -656,7 +666,11 @@ sealed class MainForm : Form
             StartPosition = FormStartPosition.CenterScreen, AutoSize = true, AutoSizeMode = AutoSizeMode.GrowAndShrink, TopMost = true };
         var panel = new FlowLayoutPanel { FlowDirection = FlowDirection.TopDown, AutoSize = true, Padding = new Padding(12) };
         var link = new LinkLabel { Text = "What's new", AutoSize = true };
-        link.LinkClicked += (_, _) => Process.Start(new ProcessStartInfo(Updater.WhatsNewUrl) { UseShellExecute = true });
+        link.LinkClicked += (_, _) =>
+        {
+            try { Process.Start(new ProcessStartInfo(Updater.WhatsNewUrl) { UseShellExecute = true }); }
+            catch (Exception ex) { MessageBox.Show("Could not open " + Updater.WhatsNewUrl + "\n\n" + ex.Message, "JumpKeys"); }
+        };
         var ok = new Button { Text = "OK", DialogResult = DialogResult.OK };
         panel.Controls.AddRange(new Control[] { new Label { Text = "JumpKeys was updated to " + Updater.Short(Updater.Current) + ".", AutoSize = true }, link, ok });
         f.Controls.Add(panel);

@@ -5,7 +5,8 @@
  * here. It exports the Windows functions the program declares, under the declared names; each
  * prints one line "win32 stand-in: Name(arguments)" to stderr and answers plainly.
  *
- * If WIN32_STANDIN_FEED names a file, a thread follows it and acts on each appended line:
+ * If WIN32_STANDIN_FEED names a file, a thread follows it while a hook is set (and ends when
+ * none is, so that the process can exit) and acts on each appended line:
  *   key Ctrl+Alt+F12   calls the keyboard hook with that F-key down and up, modifiers held
  *   fg /path/app.exe   makes that program the foreground window and calls the WinEvent hook
  *   idle 700           GetLastInputInfo reports the last input 700 seconds ago
@@ -32,6 +33,7 @@ static volatile hook_proc keyboard_hook;
 static volatile winevent_proc fg_hook;
 static volatile int held[256];
 static volatile long idle_seconds;
+static void start_feed(void);
 
 #define MAX_PROGRAMS 64
 static char programs[MAX_PROGRAMS][1024];
@@ -150,6 +152,7 @@ intptr_t SetWindowsHookEx(int id, hook_proc proc, intptr_t mod, uint32_t thread)
 {
     LOG("SetWindowsHookEx(%d, %p, 0x%lx, %u)", id, (void *)proc, (long)mod, thread);
     keyboard_hook = proc;
+    start_feed();
     return 0x1001;
 }
 
@@ -160,6 +163,7 @@ intptr_t SetWinEventHook(uint32_t min, uint32_t max, intptr_t mod, winevent_proc
 {
     LOG("SetWinEventHook(%u, %u, 0x%lx, %p, %u, %u, %u)", min, max, (long)mod, (void *)proc, pid, tid, flags);
     fg_hook = proc;
+    start_feed();
     return 0x2001;
 }
 
@@ -339,35 +343,44 @@ static void feed_line(char *line)
     else if (line[0]) LOG("feed: unknown line \"%s\"", line);
 }
 
-/* Follows the file like tail -f, from its start; lines are acted on as they are appended. */
+/* Follows the file like tail -f, from its start; lines are acted on as they are appended. The
+ * place in the file is kept, so a thread started by the next hook goes on from there. */
+static char feed_path[1024], partial[1024];
+static size_t have;
+static long offset;
+static int feeding;
+
 static void *follow(void *arg)
 {
-    const char *path = arg;
-    char line[1024];
-    size_t have = 0;
-    long offset = 0;
     for (;;) {
-        FILE *f = fopen(path, "r");
+        pthread_mutex_lock(&lock);
+        if (!keyboard_hook && !fg_hook) { feeding = 0; pthread_mutex_unlock(&lock); return arg; }
+        pthread_mutex_unlock(&lock);
+        FILE *f = fopen(feed_path, "r");
         if (f) {
             fseek(f, offset, SEEK_SET);
             int c;
             while ((c = fgetc(f)) != EOF) {
                 offset++;
-                if (c == '\n') { line[have] = 0; feed_line(line); have = 0; }
-                else if (have + 1 < sizeof line) line[have++] = (char)c;
+                if (c == '\n') { partial[have] = 0; feed_line(partial); have = 0; }
+                else if (have + 1 < sizeof partial) partial[have++] = (char)c;
             }
             fclose(f);
         }
         usleep(100 * 1000);
     }
-    return NULL;
 }
 
-__attribute__((constructor)) static void start_feed(void)
+static void start_feed(void)
 {
     const char *path = getenv("WIN32_STANDIN_FEED");
     if (!path || !*path) return;
-    pthread_t t;
-    pthread_create(&t, NULL, follow, strdup(path));
-    pthread_detach(t);
+    pthread_mutex_lock(&lock);
+    if (!feeding) {
+        snprintf(feed_path, sizeof feed_path, "%s", path);
+        pthread_t t;
+        feeding = pthread_create(&t, NULL, follow, NULL) == 0;
+        if (feeding) pthread_detach(t);
+    }
+    pthread_mutex_unlock(&lock);
 }

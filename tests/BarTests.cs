@@ -118,10 +118,30 @@ public class BarTests
     }
 
     [Fact]
+    public void AutoHiddenBarShowsByItsKeyAndOutOfAutoHide()
+    {
+        string ini = Temp.Ini("[Bar]", "Mode=AutoHide", "HideDelay=1000", "[Icons.1]", "L1=Lock|builtin:lock");
+        using var bar = new MainForm(ini);
+        var w = bar.Fit!.Work;
+        Cursor.Position = new Point(w.Left + w.Width / 2, w.Bottom - 1);
+        bar.Show();
+        Assert.True(Feed.Until(() => !bar.Visible));
+        // The show/hide key as RegisterHotKey delivers it: the hide delay starts afresh.
+        typeof(MainForm).GetMethod("WndProc", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!
+            .Invoke(bar, [Message.Create(bar.Handle, Native.WM_HOTKEY, (IntPtr)1, IntPtr.Zero)]);
+        Assert.False(Feed.Until(() => !bar.Visible, 600));
+        Assert.True(Feed.Until(() => !bar.Visible));
+        JumpKeys.Ini.Set(ini, "Bar", "Mode", "Overlay");
+        bar.Reload();
+        Assert.True(bar.Visible);
+    }
+
+    [Fact]
     public void ShowHideKeyParses()
     {
         Assert.Equal((Native.MOD_CONTROL | Native.MOD_ALT, (uint)System.Windows.Forms.Keys.J), MainForm.ParseHotKey("Ctrl+Alt+J"));
         Assert.Equal((Native.MOD_WIN, (uint)System.Windows.Forms.Keys.F2), MainForm.ParseHotKey("win + f2"));
+        Assert.Equal((Native.MOD_CONTROL | Native.MOD_ALT, 0x35u), MainForm.ParseHotKey("Ctrl+Alt+5"));
         Assert.Null(MainForm.ParseHotKey(""));
         Assert.Null(MainForm.ParseHotKey("Ctrl+Nokey"));
     }

@@ -46,6 +46,21 @@ public class EditDropTests
     }
 
     [Fact]
+    public void DropFillsOnlyTheCellsTheBarHas()
+    {
+        // 17 cells: L1-L5 on the left, R12 to R1 after them.
+        string ini = Temp.Ini(["[Bar]", $"IconSize={Screen.PrimaryScreen!.WorkingArea.Width / 17 - 12}", "Labels=0", "[Icons.1]", .. Enumerable.Range(1, 4).Select(n => $"L{n}=S{n}|builtin:lock"), "R12=Far|builtin:mute"]);
+        using var bar = new MainForm(ini);
+        int free = bar.Cells.Count(c => c.Key.StartsWith("L") && c.Slot is null);
+        var items = Enumerable.Range(0, free + 1).Select(n => new SlotData { Label = "N" + n, Target = "builtin:lock" }).ToList();
+        Assert.Null(bar.Drop(bar.Cells.Single(c => c.Key == "L5"), items, null, Never));
+        Assert.False(JumpKeys.Ini.Load(ini).Has("Icons.1", "L" + (5 + free)));
+        Assert.Equal("Far", bar.Cells.Single(c => c.Key == "R12").Slot?.Label);
+        // An insert shifts slots only within the cells too.
+        Assert.Contains("no room", bar.Drop(bar.Cells.Single(c => c.Key == "L5"), items, null, (_, _, _) => DropKind.Insert));
+    }
+
+    [Fact]
     public void SlotMovesByItsOwnFormat()
     {
         string ini = Temp.Ini("[Icons.1]", "L1=A|builtin:lock", "L2=B|builtin:mute", "L5=C|builtin:next");
