@@ -384,16 +384,20 @@ sealed class MainForm : Form
         switch (name)
         {
             case "reload": Reload(); break;
-            case "editini":
-                try { Process.Start(new ProcessStartInfo(_ini) { UseShellExecute = true }); }
-                catch (Exception ex) { MessageBox.Show("Could not open " + _ini + "\n\n" + ex.Message, "JumpKeys"); }
-                break;
+            case "editini": Open(_ini); break;
             case "settings":
                 using (var f = new SetupForm(_ini))
                     if (f.ShowDialog(this) == DialogResult.OK) Reload();
                 break;
             case "recents": RecentsMenu().Show(Cursor.Position); break;
         }
+    }
+
+    /// <summary>Opens a file or address with the program the platform gives it; says so when it cannot.</summary>
+    static void Open(string target)
+    {
+        try { Process.Start(new ProcessStartInfo(target) { UseShellExecute = true }); }
+        catch (Exception ex) { MessageBox.Show("Could not open " + target + "\n\n" + ex.Message, "JumpKeys"); }
     }
 
     internal ContextMenuStrip RecentsMenu()
@@ -666,11 +670,7 @@ sealed class MainForm : Form
             StartPosition = FormStartPosition.CenterScreen, AutoSize = true, AutoSizeMode = AutoSizeMode.GrowAndShrink, TopMost = true };
         var panel = new FlowLayoutPanel { FlowDirection = FlowDirection.TopDown, AutoSize = true, Padding = new Padding(12) };
         var link = new LinkLabel { Text = "What's new", AutoSize = true };
-        link.LinkClicked += (_, _) =>
-        {
-            try { Process.Start(new ProcessStartInfo(Updater.WhatsNewUrl) { UseShellExecute = true }); }
-            catch (Exception ex) { MessageBox.Show("Could not open " + Updater.WhatsNewUrl + "\n\n" + ex.Message, "JumpKeys"); }
-        };
+        link.LinkClicked += (_, _) => Open(Updater.WhatsNewUrl);
         var ok = new Button { Text = "OK", DialogResult = DialogResult.OK };
         panel.Controls.AddRange(new Control[] { new Label { Text = "JumpKeys was updated to " + Updater.Short(Updater.Current) + ".", AutoSize = true }, link, ok });
         f.Controls.Add(panel);
