@@ -22,11 +22,13 @@ internal static class DropChoice {
     internal static Form Window(string moving, string there, bool canSwap) {
         // A string over 30 characters keeps 28 and gains "...", so it shows as 31.
         static string Cut(string s) => s.Length > 30 ? s[..28] + "..." : s;
+        var font = new Font("Segoe UI", 9.5f);
         var f = new Form { Text = "JumpKeys", FormBorderStyle = FormBorderStyle.FixedDialog,
             MaximizeBox = false, MinimizeBox = false, ShowInTaskbar = false, TopMost = true,
             AutoSize = true, AutoSizeMode = AutoSizeMode.GrowAndShrink,
-            AutoScaleMode = AutoScaleMode.Dpi, Font = new Font("Segoe UI", 9.5f),
+            AutoScaleMode = AutoScaleMode.Dpi, Font = font,
             Tag = DropKind.Cancel };
+        f.Disposed += (_, _) => font.Dispose();
         var top = new FlowLayoutPanel { FlowDirection = FlowDirection.TopDown, AutoSize = true,
             Padding = new Padding(10, 8, 10, 8) };
         top.Controls.Add(new Label { Text = $"\"{Cut(moving)}\" onto \"{Cut(there)}\":",

@@ -160,7 +160,7 @@ static class Drops
                 {
                     slot.Target = Unexpand(target);
                     slot.Args = args ?? "";
-                    slot.Jump = target.EndsWith(".exe", StringComparison.OrdinalIgnoreCase);
+                    slot.Jump = target.EndsWith(".exe", StringComparison.OrdinalIgnoreCase) || Directory.Exists(target);
                     // The icon is kept only when it names a file and is not simply the target's
                     // own first icon. For example, "C:\app.exe,0" for target C:\app.exe is
                     // dropped.

@@ -278,7 +278,7 @@ static class Targets
         if (s.Min) psi.WindowStyle = System.Diagnostics.ProcessWindowStyle.Minimized;
         // If both Min and Max are set, Max wins.
         if (s.Max) psi.WindowStyle = System.Diagnostics.ProcessWindowStyle.Maximized;
-        try { System.Diagnostics.Process.Start(psi); }
+        try { System.Diagnostics.Process.Start(psi)?.Dispose(); }
         catch (System.ComponentModel.Win32Exception ex) when (ex.NativeErrorCode == 1223) { /* UAC cancelled */ }
         catch (Exception ex) { System.Windows.Forms.MessageBox.Show($"Could not open {s.Label}:\n{s.Target}\n\n{ex.Message}", "JumpKeys"); }
     }
@@ -289,6 +289,6 @@ static class Targets
         // Targets with nothing on disk do nothing here.
         if (path == null) return;
         // The path is quoted so spaces in it survive the /select argument.
-        System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("explorer.exe", $"/select,\"{path}\"") { UseShellExecute = true });
+        System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("explorer.exe", $"/select,\"{path}\"") { UseShellExecute = true })?.Dispose();
     }
 }

@@ -198,7 +198,8 @@ internal static class Updater
         }
         catch (Exception ex)
         {
-            Clear();
+            // A verified installer staged by an earlier check stays; a part download is removed.
+            if (Pending() is null) Clear();
             // The HttpClient timeout surfaces as TaskCanceledException, so it gets the same
             // message as an unreachable server.
             return (Result.Failed, null, ex is HttpRequestException or TaskCanceledException ? "could not reach the update server" : ex.Message);
