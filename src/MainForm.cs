@@ -396,7 +396,7 @@ sealed class MainForm : Form
     /// <summary>Opens a file or address with the program the platform gives it; says so when it cannot.</summary>
     static void Open(string target)
     {
-        try { Process.Start(new ProcessStartInfo(target) { UseShellExecute = true }); }
+        try { Process.Start(new ProcessStartInfo(target) { UseShellExecute = true })?.Dispose(); }
         catch (Exception ex) { MessageBox.Show("Could not open " + target + "\n\n" + ex.Message, "JumpKeys"); }
     }
 
