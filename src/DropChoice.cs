@@ -34,17 +34,17 @@ internal static class DropChoice {
         top.Controls.Add(new Label { Text = $"\"{Cut(moving)}\" onto \"{Cut(there)}\":",
             AutoSize = true, Margin = new Padding(3, 0, 3, 8) });
         var row = new FlowLayoutPanel { AutoSize = true, WrapContents = false };
-        Button wi(string text, DropKind k) {
+        Button AddButton(string text, DropKind k) {
             var b = new Button { Text = text, AutoSize = true };
             b.Click += (_, _) => { f.Tag = k; f.Close(); };
             row.Controls.Add(b);
             return b;
         }
-        wi("Replace", DropKind.Replace);
-        var ins = wi("Insert", DropKind.Insert);           // focused: Enter inserts
-        if (canSwap) wi("Swap", DropKind.Swap);
+        AddButton("Replace", DropKind.Replace);
+        var ins = AddButton("Insert", DropKind.Insert);    // focused: Enter inserts
+        if (canSwap) AddButton("Swap", DropKind.Swap);
         // Escape clicks Cancel, and Enter clicks Insert.
-        f.CancelButton = wi("Cancel", DropKind.Cancel);
+        f.CancelButton = AddButton("Cancel", DropKind.Cancel);
         f.AcceptButton = ins;
         f.Shown += (_, _) => ins.Focus();
         top.Controls.Add(row);

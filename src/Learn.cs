@@ -166,25 +166,25 @@ static class Learn
     public static int Fill(string ini, Dictionary<string, Usage> data, Func<string, string>? label = null)
     {
         label ??= LabelFor;
-        int set = Line(ini), top = Top(ini);
-        var sec = $"Icons.{set}";
-        var ini0 = Ini.Load(ini);
+        int line = Line(ini), top = Top(ini);
+        var sec = $"Icons.{line}";
+        var loaded = Ini.Load(ini);
         var have = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         var slots = new List<int>();                              // empty or learned slots, left to right
         var was = new Dictionary<int, string>();                  // original content of those slots
         // A row always has twelve slots on each side, L1..L12 and R1..R12.
         for (int i = 1; i <= 12; i++)
         {
-            var raw = ini0.Get(sec, $"L{i}");
+            var raw = loaded.Get(sec, $"L{i}");
             if (raw.Length == 0 || IsLearned(raw))
             { slots.Add(i); was[i] = raw; continue; }             // learned slots sit anywhere, outside [top] too
-            var fj = raw.Split('|');
-            if (fj.Length > 1) have.Add(Exe(fj[1]));              // a hand made slot always stays wherever it is
+            var fields = raw.Split('|');
+            if (fields.Length > 1) have.Add(Exe(fields[1]));      // a hand made slot always stays wherever it is
         }
         for (int i = 1; i <= 12; i++)
         {
-            var fc = ini0.Get(sec, $"R{i}").Split('|');
-            if (fc.Length > 1) have.Add(Exe(fc[1]));
+            var fields = loaded.Get(sec, $"R{i}").Split('|');
+            if (fields.Length > 1) have.Add(Exe(fields[1]));
         }
         // Programs already on the row are matched by file name only, so the same exe in another
         // folder still counts as present. At most Top entries are used, and never more than there
@@ -220,7 +220,7 @@ static class Learn
 
     public static void TurnOff(string ini)
     {
-        var ini0 = Ini.Load(ini);
+        var loaded = Ini.Load(ini);
         var doc = IniDoc.Load(ini);
         doc.Set("Learn", "On", "0");
         doc.Remove("Learn", "Until");
@@ -228,7 +228,7 @@ static class Learn
         var sec = $"Icons.{Line(ini)}";
         for (int i = 1; i <= 12; i++)
         {                                                         // the whole row, not just what the display last shaped
-            var raw = ini0.Get(sec, $"L{i}");
+            var raw = loaded.Get(sec, $"L{i}");
             if (!IsLearned(raw)) continue;
             var f = raw.Split('|');
             // IsLearned guarantees at least four fields, so f[3] exists. Only the "learned" option

@@ -37,7 +37,7 @@ internal sealed class SetupForm : Form
         TableLayoutPanel t = new() { ColumnCount = 2, AutoSize = true, Padding = new Padding(12), Dock = DockStyle.Fill };
         t.ColumnStyles.Add(new ColumnStyle(SizeType.AutoSize));
         t.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 380));
-        void kf(string name, Control c)
+        void AddRow(string name, Control c)
         {
             t.Controls.Add(new Label { Text = name, AutoSize = true, Margin = new Padding(0, 6, 8, 0) });
             c.Dock = DockStyle.Fill; t.Controls.Add(c);
@@ -58,12 +58,12 @@ internal sealed class SetupForm : Form
         IconSize.Value = cfg.IconSize;
         Labels.Checked = cfg.Labels;
         StartWithWindows.Checked = Startup.Enabled && !Startup.Stale;
-        kf("Monitor", Monitor);
-        kf("Edge", EdgeBox);
-        kf("Mode", ModeBox);
-        kf("Icon lines", IconLines);
-        kf("Icon size", IconSize);
-        kf("", Labels);
+        AddRow("Monitor", Monitor);
+        AddRow("Edge", EdgeBox);
+        AddRow("Mode", ModeBox);
+        AddRow("Icon lines", IconLines);
+        AddRow("Icon size", IconSize);
+        AddRow("", Labels);
 
         FlowLayoutPanel shows = new() { FlowDirection = FlowDirection.LeftToRight, AutoSize = true, MaximumSize = new Size(380, 0) };
         foreach (var name in ShowFlags)
@@ -72,8 +72,8 @@ internal sealed class SetupForm : Form
             ShowBoxes[name] = box;
             shows.Controls.Add(box);
         }
-        kf("Show", shows);
-        kf("", StartWithWindows);
+        AddRow("Show", shows);
+        AddRow("", StartWithWindows);
 
         // OK has no DialogResult of its own: it closes only once the settings are saved.
         Button ok = new() { Text = "OK", AutoSize = true, DialogResult = DialogResult.None },

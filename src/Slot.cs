@@ -131,18 +131,18 @@ internal sealed class BarConfig {
                 continue;
             }
             var sec = $"Icons.{n}";
-            var custom = n >= 7;         // a ready-made line keeps only what exists in it
+            var readyMade = n >= 7;        // a ready-made line keeps only what exists in it
             var line = new IconLine {
                 Number = n,
-                Left = Slots(ini, sec, "L", custom),
-                Right = Slots(ini, sec, "R", custom),
+                Left = Slots(ini, sec, "L", readyMade),
+                Right = Slots(ini, sec, "R", readyMade),
             };
             if (!line.Left.Any(s => s != null) && !line.Right.Any(s => s != null)) {
                 continue;                 // an empty line is no line
             }
             c.Lines.Add(line);
         }
-        var winFIsF = ini.Get("Keys", "A", "").Equals("same-as-F", StringComparison.OrdinalIgnoreCase);
+        var altSameAsF = ini.Get("Keys", "A", "").Equals("same-as-F", StringComparison.OrdinalIgnoreCase);
         var showWin = ini.GetBool("Show", "WinSystemKeys", true);
         for (var p = 0; p < 5; p++) {
             var line = new IconLine {
@@ -154,7 +154,7 @@ internal sealed class BarConfig {
                 var v = ini.Get("Keys", key, "");
                 // Alt row (p == 3). Keys with no entry of their own copy the F entry when A is
                 // "same-as-F". A4 is never copied.
-                if (p == 3 && winFIsF && !ini.Has("Keys", key) && n != 4) {
+                if (p == 3 && altSameAsF && !ini.Has("Keys", key) && n != 4) {
                     // mirror of F: same tools on both rows, Alt+F4 left alone
                     v = ini.Get("Keys", $"F{n}", "");
                 }
@@ -222,9 +222,9 @@ internal sealed class BarConfig {
         get {
             // Any failure reading the file beside the program falls back to the embedded copy.
             try {
-                var next = Path.Combine(AppContext.BaseDirectory, "base.ini");
-                if (File.Exists(next)) {
-                    return File.ReadAllText(next);
+                var beside = Path.Combine(AppContext.BaseDirectory, "base.ini");
+                if (File.Exists(beside)) {
+                    return File.ReadAllText(beside);
                 }
             } catch {
             }

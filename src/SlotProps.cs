@@ -38,21 +38,21 @@ internal sealed class SlotProps : Form
 
         // Adds one full row. A blank label stands in when there is no extra control, so the
         // three-per-row count holds.
-        void kf(string name, Control c, Control? extra = null)
+        void AddRow(string name, Control c, Control? extra = null)
         {
             t.Controls.Add(new Label { Text = name, AutoSize = true, Anchor = AnchorStyles.Top | AnchorStyles.Left, Margin = new Padding(0, 6, 8, 0) });
             c.Dock = DockStyle.Fill; t.Controls.Add(c);
             t.Controls.Add(extra ?? new Label { AutoSize = true });
         }
-        kf("Label", _label);
-        kf("Opens", _target, Browse(_target, "Programs|*.exe;*.lnk;*.bat;*.cmd|All files|*.*"));
-        kf("Arguments", _args);
+        AddRow("Label", _label);
+        AddRow("Opens", _target, Browse(_target, "Programs|*.exe;*.lnk;*.bat;*.cmd|All files|*.*"));
+        AddRow("Arguments", _args);
         _tip.Height = 60;
-        kf("Tooltip", _tip);
-        kf("Icon", _icon, Browse(_icon, "Icons|*.ico;*.exe;*.dll;*.png|All files|*.*"));
+        AddRow("Tooltip", _tip);
+        AddRow("Icon", _icon, Browse(_icon, "Icons|*.ico;*.exe;*.dll;*.png|All files|*.*"));
         FlowLayoutPanel opts = new() { FlowDirection = FlowDirection.TopDown, AutoSize = true, Margin = new Padding(0, 6, 0, 0) };
         opts.Controls.AddRange(new Control[] { _jump, _admin, _min, _max, _hide });
-        kf("Options", opts);
+        AddRow("Options", opts);
         Label hint = new() { Text = "Opens: a program, file, folder, web address, cmd:command, keys:, text: or builtin:name.\nIcon: empty = the program's own icon; text:AB = letters.",
             AutoSize = true, ForeColor = SystemColors.GrayText, Margin = new Padding(0, 4, 0, 4) };
         t.Controls.Add(new Label { AutoSize = true }); t.Controls.Add(hint); t.Controls.Add(new Label { AutoSize = true });
