@@ -47,7 +47,7 @@ static class Learn
     public static bool On(string ini) => Ini.Load(ini).GetBool("Learn", "On", false);
     public static int Line(string ini) => Num(ini, "Line", 1, 1, 9);
     /// <summary>How many slots the display fills.</summary>
-    public static int Top(string ini) => Num(ini, "Top", 10, 1, 12);
+    public static int Top(string ini) => Num(ini, "Top", 10, 1, BarConfig.MaxSlots);
     /// <summary>
     /// 0 means no end date, and TurnOn then removes Until.
     /// </summary>
@@ -173,7 +173,7 @@ static class Learn
         var slots = new List<int>();                              // empty or learned slots, left to right
         var was = new Dictionary<int, string>();                  // original content of those slots
         // A row always has twelve slots on each side, L1..L12 and R1..R12.
-        for (int i = 1; i <= 12; i++)
+        for (int i = 1; i <= BarConfig.MaxSlots; i++)
         {
             var raw = loaded.Get(sec, $"L{i}");
             if (raw.Length == 0 || IsLearned(raw))
@@ -181,7 +181,7 @@ static class Learn
             var fields = raw.Split('|');
             if (fields.Length > 1) have.Add(Exe(fields[1]));      // a hand made slot always stays wherever it is
         }
-        for (int i = 1; i <= 12; i++)
+        for (int i = 1; i <= BarConfig.MaxSlots; i++)
         {
             var fields = loaded.Get(sec, $"R{i}").Split('|');
             if (fields.Length > 1) have.Add(Exe(fields[1]));
@@ -226,7 +226,7 @@ static class Learn
         doc.Remove("Learn", "Until");
         // Line is read before the save, so this is the row that is still configured.
         var sec = $"Icons.{Line(ini)}";
-        for (int i = 1; i <= 12; i++)
+        for (int i = 1; i <= BarConfig.MaxSlots; i++)
         {                                                         // the whole row, not just what the display last shaped
             var raw = loaded.Get(sec, $"L{i}");
             if (!IsLearned(raw)) continue;

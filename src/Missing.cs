@@ -33,11 +33,11 @@ static class Missing
 
         for (var line = 1; line <= 6; line++)
             foreach (var side in new[] { "L", "R" })
-                for (var n = 1; n <= 12; n++)
+                for (var n = 1; n <= BarConfig.MaxSlots; n++)
                     Check($"Icons.{line}", side + n, $"Line {line}, {side}{n}");
 
         foreach (var (prefix, label) in new[] { ("F", ""), ("S", "Shift+"), ("C", "Ctrl+"), ("A", "Alt+") })
-            for (var n = 1; n <= 12; n++)
+            for (var n = 1; n <= BarConfig.MaxSlots; n++)
                 Check("Keys", prefix + n, label + "F" + n);
 
         // Found stays null when nothing turns up; the form shows such rows unticked.

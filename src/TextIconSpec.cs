@@ -36,7 +36,7 @@ sealed class TextIconSpec
                 // An unparseable bg keeps the current colour.
                 case "bg": if (ParseColor(val) is Color bg) t.Bg = bg; break;
                 // An unparseable fg also becomes null, i.e. auto.
-                case "fg": t.Fg = val.Equals("auto", StringComparison.OrdinalIgnoreCase) ? (Color?)null : ParseColor(val); break;
+                case "fg": t.Fg = val.Equals("auto", StringComparison.OrdinalIgnoreCase) ? null : ParseColor(val); break;
                 case "shape": t.Shape = val.ToLowerInvariant() is "round" or "square" ? val.ToLowerInvariant() : "rounded"; break;
                 // The match is case-sensitive: only these exact lowercase forms turn the badge on.
                 case "badge": t.Badge = val is "1" or "yes" or "on" or "true"; break;
